@@ -353,6 +353,7 @@ namespace JallaRia.AlvaVo
                 // bool.Parse throws on null or non-boolean text. Because this is inside the try,
                 // such a value ends the activity as Faulting.
                 smtpClient.EnableSsl = bool.Parse(UseSSL);
+                smtpClient.Port = int.Parse(Port);
                 // Explicit credentials are used only when both user name and password are
                 // non-empty. If either one is missing, the password or user name that is set is
                 // ignored and the process's default network credentials are used.

@@ -15,32 +15,25 @@ namespace System.Workflow.ComponentModel
         Faulting
     }
 
+    // A key into an activity's property store; nothing reads its name or types.
     public sealed class DependencyProperty
     {
-        private DependencyProperty(string name)
+        private DependencyProperty()
         {
-            Name = name;
         }
-
-        public string Name { get; }
 
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType)
         {
-            return new DependencyProperty(name);
+            return new DependencyProperty();
         }
     }
 
+    // Marks a property as bound; the stand-in resolves no bindings, so the target is not kept.
     public sealed class ActivityBind
     {
         public ActivityBind(string name, string path)
         {
-            Name = name;
-            Path = path;
         }
-
-        public string Name { get; }
-
-        public string Path { get; }
     }
 
     public class Activity

@@ -383,8 +383,13 @@ namespace JallaRia.AlvaVo
                 if (!string.IsNullOrEmpty(UseAsyncSend) && bool.Parse(UseAsyncSend))
                 {
                     // With SendAsync, the result of the send is reported through SendComplete and
-                    // not through the status returned here.
+                    // not through the status returned here. The message and the client stay open
+                    // until the send has completed, and are disposed after SendComplete is raised.
+                    MailMessage sent = msg;
+                    smtpClient.SendCompleted += delegate(object sender, AsyncCompletedEventArgs e) { sent.Dispose(); ((SmtpClient)sender).Dispose(); };
                     smtpClient.SendAsync(msg, null);
+                    msg = null;
+                    smtpClient = null;
                 }
                 else
                 {
@@ -403,7 +408,10 @@ namespace JallaRia.AlvaVo
             }
             finally
             {
-                msg.Dispose();
+                if (msg != null)
+                    msg.Dispose();
+                if (smtpClient != null)
+                    smtpClient.Dispose();
                 msg = null;
                 smtpClient = null;
             }
